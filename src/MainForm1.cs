@@ -1708,7 +1708,7 @@ namespace TalviLor
             // 
             // mainFormBindingSource
             // 
-            this.mainFormBindingSource.DataSource = typeof(TalviLor.MainForm);
+            this.mainFormBindingSource.DataSource = typeof(TalviLor.MainForm1);
             // 
             // textBox1
             // 
