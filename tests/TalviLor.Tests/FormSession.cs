@@ -122,9 +122,19 @@ namespace TalviLor.Tests
             {
                 ComboBox formats = Field<ComboBox>("videoFormatsComboBox");
                 formats.SelectedIndex = Field<BindingList<VideoLinkInfo>>("_videoLinkInfos").ToList().FindIndex(l => l.Url.EndsWith("/" + mediaFile) && ((format == null) || (l.Format == format)));
-                Form.BeginInvoke(new System.Action(Field<Button>("downloadButton").PerformClick));
+                Clicking = true;
+                Form.BeginInvoke(new System.Action(delegate()
+                {
+                    Field<Button>("downloadButton").PerformClick();
+                    Clicking = false;
+                }));
             });
         }
+
+        /// <summary>
+        /// True until the click Download made has returned, dialogs and all.
+        /// </summary>
+        public Boolean Clicking;
 
         public List<DownloadItem> Items
         {
