@@ -16,21 +16,22 @@ namespace TalviLor
         }
 
         /// <summary>
-        /// A row's height and margins, as DownloadItemControl lays them out.
+        /// A row's height and margins: as the rows are laid out once there are any (the form's font
+        /// may have scaled them), else as DownloadItemControl's designer sets them.
         /// </summary>
         public Int32 ItemHeight
         {
-            get { return 68; }
+            get { return (Count > 0) ? Controls[0].Height : 68; }
         }
 
         public Int32 ItemMarginTop
         {
-            get { return 8; }
+            get { return (Count > 0) ? Controls[0].Margin.Top : 8; }
         }
 
         public Int32 ItemMarginBottom
         {
-            get { return 0; }
+            get { return (Count > 0) ? Controls[0].Margin.Bottom : 0; }
         }
 
         public Int32 Count

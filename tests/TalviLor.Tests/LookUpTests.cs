@@ -49,9 +49,19 @@ namespace TalviLor.Tests
                 session.Ui(() => address.Text = "");
                 Assert.False(session.Ui(() => error.Visible));
 
-                session.Ui(() => address.Text = "  youtu.be/demo1 ");
+                session.Ui(() => address.Text = "  youtu.be/x ");
                 Assert.False(session.Ui(() => error.Visible));
+
+                // Typed a letter at a time: each supported prefix starts a look-up of its own.
+                String url = "https://www.youtube.com/watch?v=demo1";
+
+                for (Int32 length = 1; length <= url.Length; length++)
+                {
+                    session.Ui(() => address.Text = url.Substring(0, length));
+                }
+
                 session.WaitFor(() => session.Field<Label>("mainVideoTitle").Visible, "the video's title");
+                Assert.False(session.Ui(() => error.Visible));
             }
         }
 
