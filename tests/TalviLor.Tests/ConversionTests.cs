@@ -71,7 +71,6 @@ namespace TalviLor.Tests
             using (new StubServer())
             using (FormSession session = new FormSession())
             {
-                Settings.Instance.DownloadsPath = folder.Downloads;
                 session.LookUp("https://youtu.be/demo1");
 
                 // Cancelled: nothing is installed and nothing downloads.
@@ -108,7 +107,6 @@ namespace TalviLor.Tests
             using (new StubServer())
             using (FormSession session = new FormSession())
             {
-                Settings.Instance.DownloadsPath = folder.Downloads;
 
                 session.LookUp("https://www.youtube.com/watch?v=demo1");
                 session.Download("360p.video.mp4");
@@ -137,7 +135,6 @@ namespace TalviLor.Tests
             using (new StubServer())
             using (FormSession session = new FormSession())
             {
-                Settings.Instance.DownloadsPath = folder.Downloads;
                 session.LookUp("https://vimeo.com/demo1");
                 session.Download("360p.mp4");
                 session.WaitFor(() => (session.Items.Count == 1) && session.Items[0].Completed, "the download");

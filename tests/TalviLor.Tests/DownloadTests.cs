@@ -28,7 +28,6 @@ namespace TalviLor.Tests
             using (new StubServer())
             using (FormSession session = new FormSession())
             {
-                Settings.Instance.DownloadsPath = folder.Downloads;
                 session.LookUp("https://vimeo.com/demo1");
                 session.Download("360p.mp4");
 
@@ -47,12 +46,11 @@ namespace TalviLor.Tests
         [Fact]
         public void SecondDownloadWaitsForFirst()
         {
-            AppFolder folder = new AppFolder();
+            new AppFolder();
 
             using (new StubServer(200000))
             using (FormSession session = new FormSession())
             {
-                Settings.Instance.DownloadsPath = folder.Downloads;
                 session.LookUp("https://vimeo.com/demo1");
                 session.Download("360p.mp4");
                 session.WaitFor(() => (session.Items.Count == 1) && session.Items[0].Active, "the first download");
@@ -72,12 +70,11 @@ namespace TalviLor.Tests
         [Fact]
         public void PausedDownloadResumesToEqualFile()
         {
-            AppFolder folder = new AppFolder();
+            new AppFolder();
 
             using (new StubServer(100000))
             using (FormSession session = new FormSession())
             {
-                Settings.Instance.DownloadsPath = folder.Downloads;
                 session.LookUp("https://vimeo.com/demo1");
                 session.Download("360p.mp4");
                 session.WaitFor(() => (session.Items.Count == 1) && (session.Items[0].LoadedSize > 100000), "a part of the download", 60);
@@ -124,23 +121,20 @@ namespace TalviLor.Tests
 
                     session.WaitFor(() => gone.Status == DownloadItem.DownloadStatus.Failed, "the failure", 60);
                     session.WaitFor(() => good.Completed, "the next download", 60);
-                    Assert.Equal(Properties_StatusFailed, session.Ui(() => RowPart<Label>(session.Row(session.Items.IndexOf(gone)), "label3").Text));
+                    Assert.Equal("Ошибка загрузки", session.Ui(() => RowPart<Label>(session.Row(session.Items.IndexOf(gone)), "label3").Text));
                     AssertSameFile(StubServer.MediaFile("360p.mp4"), saved[1].VideoFilePath);
                 }
             }
         }
 
-        private const String Properties_StatusFailed = "Ошибка загрузки";
-
         [Fact]
         public void ClearingCancelsAndDeletesItemFiles()
         {
-            AppFolder folder = new AppFolder();
+            new AppFolder();
 
             using (new StubServer(100000))
             using (FormSession session = new FormSession())
             {
-                Settings.Instance.DownloadsPath = folder.Downloads;
                 session.LookUp("https://vimeo.com/demo1");
                 session.Download("360p.mp4");
                 session.WaitFor(() => (session.Items.Count == 1) && (session.Items[0].LoadedSize > 0), "the download to start");
@@ -187,7 +181,6 @@ namespace TalviLor.Tests
             DownloadItem item = new DownloadItem(id, "Сохранённое видео " + id, "mp4", "360p", 0, 0, url.Replace("360p.mp4", "thumb.jpg"), null, url, null,
                 Path.Combine(folder.Downloads, id + ".mp4"), status);
 
-            Settings.Instance.DownloadsPath = folder.Downloads;
             File.WriteAllText(Path.Combine(Settings.Instance.DownloadsInfoPath, DownloadItem.GetUniqId(item) + ".json"), JsonConvert.SerializeObject(item));
             Thread.Sleep(1100);
 

@@ -13,7 +13,7 @@ namespace TalviLor.Tests
 {
     /// <summary>
     /// A fresh settings folder for one test (Mono takes ApplicationData from XDG_CONFIG_HOME), with
-    /// Settings.Instance loaded anew from it.
+    /// Settings.Instance loaded anew from it and a downloads folder chosen beside it.
     /// </summary>
     public class AppFolder
     {
@@ -27,6 +27,7 @@ namespace TalviLor.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
             ReloadSettings();
             Downloads = Directory.CreateDirectory(Path.Combine(Root, "Downloads")).FullName;
+            Settings.Instance.DownloadsPath = Downloads;
         }
 
         public static void ReloadSettings()
