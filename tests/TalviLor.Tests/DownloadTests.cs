@@ -15,11 +15,6 @@ namespace TalviLor.Tests
             Assert.True(File.ReadAllBytes(expected).SequenceEqual(File.ReadAllBytes(actual)), actual + " differs from " + expected);
         }
 
-        private static T RowPart<T>(DownloadItemControl row, String name)
-        {
-            return (T)typeof(DownloadItemControl).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(row);
-        }
-
         [Fact]
         public void DownloadEndsCompleteAndEqual()
         {
@@ -38,7 +33,7 @@ namespace TalviLor.Tests
                 Assert.Equal(folder.Downloads, Path.GetDirectoryName(item.VideoFilePath));
                 Assert.Equal(DownloadItem.DownloadStatus.Completed, JsonConvert.DeserializeObject<DownloadItem>(File.ReadAllText(item.FilePath)).Status);
                 Assert.Equal(Settings.Instance.DownloadsInfoPath, Path.GetDirectoryName(item.FilePath));
-                Assert.True(session.Ui(() => RowPart<Button>(session.Row(0), "buttonOpen").Visible));
+                Assert.True(session.Ui(() => FormSession.RowPart<Button>(session.Row(0), "buttonOpen").Visible));
                 Assert.False(session.Ui(() => session.Field<Label>("label1").Visible));
             }
         }
@@ -59,7 +54,7 @@ namespace TalviLor.Tests
 
                 DownloadItem first = session.Items[1], second = session.Items[0];
                 Assert.True(second.Waiting);
-                Assert.True(session.Ui(() => RowPart<Label>(session.Row(0), "label3").Text.StartsWith("Ожидание")));
+                Assert.True(session.Ui(() => FormSession.RowPart<Label>(session.Row(0), "label3").Text.StartsWith("Ожидание")));
 
                 session.WaitFor(() => first.Completed && second.Active, "the first to end and the second to start", 60);
                 session.WaitFor(() => second.Completed, "the second download", 60);
@@ -81,7 +76,7 @@ namespace TalviLor.Tests
 
                 DownloadItem item = session.Items[0];
                 DownloadItemControl row = session.Row(0);
-                Assert.StartsWith("Осталось", session.Ui(() => RowPart<Label>(row, "label3").Text));
+                Assert.StartsWith("Осталось", session.Ui(() => FormSession.RowPart<Label>(row, "label3").Text));
 
                 session.ClickRow(row, "buttonPause");
                 Assert.True(item.Paused);
@@ -90,7 +85,7 @@ namespace TalviLor.Tests
                 Thread.Sleep(1000);
                 Assert.Equal(pausedLength, new FileInfo(item.VideoFilePath).Length);
                 Assert.True(pausedLength < item.TotalSize);
-                Assert.True(session.Ui(() => RowPart<Button>(row, "buttonResume").Visible));
+                Assert.True(session.Ui(() => FormSession.RowPart<Button>(row, "buttonResume").Visible));
 
                 session.ClickRow(row, "buttonResume");
                 session.WaitFor(() => item.Completed, "the resumed download", 60);
@@ -121,7 +116,7 @@ namespace TalviLor.Tests
 
                     session.WaitFor(() => gone.Status == DownloadItem.DownloadStatus.Failed, "the failure", 60);
                     session.WaitFor(() => good.Completed, "the next download", 60);
-                    Assert.Equal("Ошибка загрузки", session.Ui(() => RowPart<Label>(session.Row(session.Items.IndexOf(gone)), "label3").Text));
+                    Assert.Equal("Ошибка загрузки", session.Ui(() => FormSession.RowPart<Label>(session.Row(session.Items.IndexOf(gone)), "label3").Text));
                     AssertSameFile(StubServer.MediaFile("360p.mp4"), saved[1].VideoFilePath);
                 }
             }

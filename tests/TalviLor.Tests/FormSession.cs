@@ -96,9 +96,14 @@ namespace TalviLor.Tests
             return Ui(() => (DownloadItemControl)Field<DownloadsListControl>("downloadsListControl1").Controls[index]);
         }
 
+        public static T RowPart<T>(DownloadItemControl row, String name)
+        {
+            return (T)typeof(DownloadItemControl).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(row);
+        }
+
         public void ClickRow(DownloadItemControl row, String button)
         {
-            Ui(() => ((Button)typeof(DownloadItemControl).GetField(button, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(row)).PerformClick());
+            Ui(() => RowPart<Button>(row, button).PerformClick());
         }
 
         /// <summary>
