@@ -75,9 +75,9 @@ namespace TalviLor
 			progressLabel.Text = "0%";
 
 			// ProgressBar takes int values, so sizes over Int32.MaxValue are capped. Example:
-			// 3,000,000,000 bytes gives Maximum 2,147,483,647, and Value is capped to match.
+			// 3,000,000,000 bytes gives Maximum 2,147,483,647, and Value is scaled to match.
 			progressBar1.Maximum = Int32.MaxValue < this.DownloadItem.TotalSize ? Int32.MaxValue : (int)this.DownloadItem.TotalSize;
-			progressBar1.Value = this.DownloadItem.LoadedSize > progressBar1.Maximum ? progressBar1.Maximum : (int)this.DownloadItem.LoadedSize;
+			progressBar1.Value = this.DownloadItem.LoadedSize >= this.DownloadItem.TotalSize ? progressBar1.Maximum : (int)(this.DownloadItem.LoadedSize * (double)progressBar1.Maximum / this.DownloadItem.TotalSize);
 			logger.WriteLine(downloadItem.Title);
 			HandleStatusChanged();
 		}
@@ -127,7 +127,7 @@ namespace TalviLor
 					}
 
 					progressBar1.Maximum = Int32.MaxValue < this.DownloadItem.TotalSize ? Int32.MaxValue : (int)this.DownloadItem.TotalSize;
-					progressBar1.Value = this.DownloadItem.LoadedSize > progressBar1.Maximum ? progressBar1.Maximum : (int)this.DownloadItem.LoadedSize;
+					progressBar1.Value = this.DownloadItem.LoadedSize >= this.DownloadItem.TotalSize ? progressBar1.Maximum : (int)(this.DownloadItem.LoadedSize * (double)progressBar1.Maximum / this.DownloadItem.TotalSize);
 
 					// LoadedSize * 100 is computed in long before the double division, so large
 					// files don't overflow int.

@@ -378,7 +378,10 @@ namespace TalviLor
                     AddNewDownload(item);
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
 
             AdjustForm();
         }
@@ -672,9 +675,10 @@ namespace TalviLor
                                     item.LoadedSize = 0;
                                 });
 
-                                // The video moves to a path without an extension, so ffmpeg can
-                                // write the muxed result under the original mainFilePath.
-                                String newMp4FilePath = System.IO.Path.Combine(Path.GetDirectoryName(mainFilePath), Path.GetFileNameWithoutExtension(mainFilePath));
+                                // The video moves to "<name>.video", so ffmpeg can write the muxed
+                                // result under the original mainFilePath. The path without an
+                                // extension is left to the MP3 step of the same video.
+                                String newMp4FilePath = Path.ChangeExtension(mainFilePath, ".video");
 
                                 if (!TryMoveFile(mainFilePath, newMp4FilePath))
                                 {
@@ -682,7 +686,10 @@ namespace TalviLor
                                 }
                                 if (!JoinAudioAndVideo(newMp4FilePath, audioTrackFilePath, mainFilePath, isStopConversion2, delegate(long progressBytes)
                                     {
-                                        item.LoadedSize = newLoadedSize;
+                                        SyncDoInMainThread(delegate()
+                                        {
+                                            item.LoadedSize = newLoadedSize;
+                                        });
                                     }))
                                 {
                                     break;
@@ -712,6 +719,9 @@ namespace TalviLor
                     } while (false);
                 }
                 catch (Exception){}
+
+                // A cancel that stops ffmpeg mid-conversion or mid-mux is the user's, not a failure.
+                ok = ok || procCanceled;
 
                 // Final state, on the UI thread. Items that are only downloaded, with no
                 // conversion or mux, finish through DownloadItem itself, so only converted items
@@ -988,6 +998,8 @@ namespace TalviLor
             proc.BeginErrorReadLine();
 
             proc.WaitForExit();
+
+            if (proc != null) proc.Dispose();
         }
     
         private Boolean IsSupportedUrl(String url)
@@ -1238,9 +1250,8 @@ namespace TalviLor
                         }
                     });
 
-                    // The combo box is assumed to have at least one item; an empty link list makes
-                    // this line throw inside the BeginInvoke callback.
-                    videoFormatsComboBox.SelectedIndex = 0;
+                    // An empty link list leaves the combo box empty, with nothing selected.
+                    if (_videoLinkInfos.Count > 0) videoFormatsComboBox.SelectedIndex = 0;
                     videoTimeLabel.Text = ValuesBeautifier.GetDisplayTimeShortString(_videoObject.Info.Duration);
                     AdjustForm();
                 }));

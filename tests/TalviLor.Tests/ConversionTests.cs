@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace TalviLor.Tests
@@ -121,6 +123,38 @@ namespace TalviLor.Tests
 
                 Assert.Equal(session.Items.Select(i => Path.GetFileName(i.VideoFilePath)).OrderBy(f => f),
                     Directory.GetFiles(folder.Downloads).Select(Path.GetFileName).OrderBy(f => f));
+            }
+        }
+
+        [Fact]
+        public void CancelDuringConversionOrJoinEndsCanceled()
+        {
+            new AppFolder();
+
+            // ffmpeg reading its input at playing speed, so each step runs about 20 s.
+            Directory.CreateDirectory(Settings.FFMpegPath);
+            File.WriteAllText(Settings.FFMpegExePath, "#!/bin/sh\nexec ffmpeg -re \"$@\"\n");
+            StubServer.Run("chmod", "+x \"" + Settings.FFMpegExePath + "\"");
+
+            using (new StubServer())
+            using (FormSession session = new FormSession())
+            {
+                // The same video as MP3 and as a soundless mp4: both run ffmpeg at once.
+                session.LookUp("https://youtu.be/demo1");
+                session.Download("128.audio.m4a", "mp3");
+                session.WaitFor(() => (session.Items.Count == 1) && session.Items[0].Conversion && (session.Items[0].LoadedSize > 0), "the conversion");
+                session.Download("360p.video.mp4");
+                session.WaitFor(() => (session.Items.Count == 2) && session.Items[0].Conversion && (session.Items[0].LoadedSize > 0), "the join", 15);
+
+                session.ClickRow(session.Row(1), "buttonCancel");
+                session.ClickRow(session.Row(0), "buttonCancel");
+                Thread.Sleep(5000);
+
+                foreach (DownloadItem item in session.Items)
+                {
+                    Assert.Equal(DownloadItem.DownloadStatus.Canceled, session.Ui(() => item.Status));
+                    Assert.Equal(DownloadItem.DownloadStatus.Canceled, JsonConvert.DeserializeObject<DownloadItem>(File.ReadAllText(item.FilePath)).Status);
+                }
             }
         }
 

@@ -112,6 +112,14 @@ namespace TalviLor.Tests
                 Assert.Equal("Видео не найдено", session.Ui(() => error.Text));
                 Assert.False(session.Ui(() => session.Field<PictureBox>("loadingPictureBox").Visible));
 
+                // A video the server lists no files for still shows, with an empty list.
+                String empty = Directory.CreateDirectory(Path.Combine(StubServer.MediaFolder, "empty")).FullName;
+                File.Copy(StubServer.MediaFile("info.json"), Path.Combine(empty, "info.json"), true);
+                session.Ui(() => address.Text = "https://www.youtube.com/watch?v=empty");
+                session.WaitFor(() => session.Field<Label>("mainVideoTitle").Visible, "the video without files");
+                Assert.False(session.Ui(() => session.Field<PictureBox>("loadingPictureBox").Visible));
+                Assert.Equal(0, session.Ui(() => session.Field<ComboBox>("videoFormatsComboBox").Items.Count));
+
                 server.Dispose();
                 session.Ui(() => address.Text = "https://www.youtube.com/watch?v=demo1");
                 session.WaitFor(() => error.Visible, "the generic error");
