@@ -133,19 +133,19 @@ namespace TalviLor
 
             if (cmdArgs.Length == 2)
             {
-                String downloadLinktoDownloadUrl = cmdArgs[1];
+                String argumentUrl = cmdArgs[1];
 
-                downloadLinktoDownloadUrl = downloadLinktoDownloadUrl.TrimStart(new Char[] { '\'' });
-                downloadLinktoDownloadUrl = downloadLinktoDownloadUrl.TrimStart(new Char[] { ' ' });
+                argumentUrl = argumentUrl.TrimStart(new Char[] { '\'' });
+                argumentUrl = argumentUrl.TrimStart(new Char[] { ' ' });
 
-                downloadLinktoDownloadUrl = downloadLinktoDownloadUrl.TrimEnd(new Char[] { '\'' });
-                downloadLinktoDownloadUrl = downloadLinktoDownloadUrl.TrimEnd(new Char[] { ' ' });
+                argumentUrl = argumentUrl.TrimEnd(new Char[] { '\'' });
+                argumentUrl = argumentUrl.TrimEnd(new Char[] { ' ' });
 
-                downloadLinktoDownloadUrl = Uri.UnescapeDataString(downloadLinktoDownloadUrl);
+                argumentUrl = Uri.UnescapeDataString(argumentUrl);
 
-                if(IsSupportedUrl(downloadLinktoDownloadUrl))
+                if(IsSupportedUrl(argumentUrl))
                 {
-                    textBox1.Text = downloadLinktoDownloadUrl;
+                    textBox1.Text = argumentUrl;
                 }
             }
         }
@@ -293,27 +293,27 @@ namespace TalviLor
 
         private void DownloadButtonClick(object sender, EventArgs e)
         {
-            Logger l = new Logger("DownloadButtonClick");
+            Logger logger = new Logger("DownloadButtonClick");
             if (_videoObject == null) return;
 
             try
             {
                 var selectedItemLinkInfo = _videoLinkInfos[videoFormatsComboBox.SelectedIndex];
 
-                String ctm = VideoObject.NordeViaHashCode(_videoObject);
+                String videoHash = VideoObject.NordeViaHashCode(_videoObject);
 
                 if (selectedItemLinkInfo != null)
                 {
                     Boolean showInstallFFmpegDlg = ((selectedItemLinkInfo.Format.Equals(TalviLor.Properties.Resources.MP3_Format_Name) || (selectedItemLinkInfo.IsVideo == 1)) && !_ffmpegInstalled);
 
-                    l.WriteLine(String.Format("showInstallFFmpegDlg={0}", showInstallFFmpegDlg));
+                    logger.WriteLine(String.Format("showInstallFFmpegDlg={0}", showInstallFFmpegDlg));
 
                     if (showInstallFFmpegDlg)
                     {
-                        FFMpegInstallForm fsinf = new FFMpegInstallForm();
-                        fsinf.ShowDialog(this);
+                        FFMpegInstallForm ffmpegInstallForm = new FFMpegInstallForm();
+                        ffmpegInstallForm.ShowDialog(this);
 
-                        _ffmpegInstalled = fsinf.Installed;
+                        _ffmpegInstalled = ffmpegInstallForm.Installed;
 
                         if (!_ffmpegInstalled) return;
                     }
@@ -325,13 +325,13 @@ namespace TalviLor
                         if (Settings.Instance.DownloadsPath == null) return;
                     }
 
-                    var fileName = DownloadVideoFileFullPath(ctm, selectedItemLinkInfo.Format);
+                    var fileName = DownloadVideoFileFullPath(videoHash, selectedItemLinkInfo.Format);
 
                     int i = 1;
 
                     while (System.IO.File.Exists(fileName))
                     {
-                        fileName = DownloadVideoFileFullPath(ctm + " (" + i + ")", selectedItemLinkInfo.Format);
+                        fileName = DownloadVideoFileFullPath(videoHash + " (" + i + ")", selectedItemLinkInfo.Format);
 
                         i++;
                     }
@@ -356,7 +356,7 @@ namespace TalviLor
                     }
 
                     DownloadItem item = new DownloadItem(
-                        ctm, _videoObject.Info.Title, selectedItemLinkInfo.Format, selectedItemLinkInfo.Quality, selectedItemLinkInfo.Size ?? 0, audioVideoLinkInfo != null ? audioVideoLinkInfo.Size ?? 0 : 0,
+                        videoHash, _videoObject.Info.Title, selectedItemLinkInfo.Format, selectedItemLinkInfo.Quality, selectedItemLinkInfo.Size ?? 0, audioVideoLinkInfo != null ? audioVideoLinkInfo.Size ?? 0 : 0,
                         _videoObject.Info.Thumbnail, thumbnailPictureBox.Image, selectedItemLinkInfo.Url, audioVideoLinkInfo != null ? audioVideoLinkInfo.Url : null,
                         fileName, DownloadItem.DownloadStatus.Wait);
 
@@ -1060,7 +1060,7 @@ namespace TalviLor
             AdjustForm();
         }
 
-        private void pictureBox1_Click(object sender, EventArgs e)
+        private void selectFolderPictureBox_Click(object sender, EventArgs e)
         {
             RequestFromUserDownloadsPath();
         }
@@ -1340,16 +1340,16 @@ namespace TalviLor
         /// </summary>
         private static String RandomStringToFileName(String str)
         {
-            var ctm = str;
+            var fileName = str;
 
             char[] s = Path.GetInvalidFileNameChars();
             
             foreach (var chi in s)
             {
-                ctm = ctm.Replace(chi, '-');
+                fileName = fileName.Replace(chi, '-');
             }
 
-            return ctm;
+            return fileName;
         }
 
         private static String ThumbnailFileFullNameFromUrl(String thumbnailUrl)
@@ -1640,7 +1640,7 @@ namespace TalviLor
             this.selectFolderPictureBox.SizeMode = System.Windows.Forms.PictureBoxSizeMode.AutoSize;
             this.selectFolderPictureBox.TabIndex = 9;
             this.selectFolderPictureBox.TabStop = false;
-            this.selectFolderPictureBox.Click += new System.EventHandler(this.pictureBox1_Click);
+            this.selectFolderPictureBox.Click += new System.EventHandler(this.selectFolderPictureBox_Click);
             // 
             // placeholderPictureBox
             // 
