@@ -22,7 +22,7 @@ namespace TalviLor
     {
         public const int MaxDownloadThreads = 1;
 
-        private Int32 _currentVOLoaderThreadId = 0;
+        private Int32 _currentLookUpGeneration = 0;
 
         private List<DownloadItem> _downloadItems = new List<DownloadItem>();
 
@@ -1067,7 +1067,7 @@ namespace TalviLor
 
         /// <summary>
         /// Each text change makes a new request generation. The callbacks compare their captured
-        /// threadId with _currentVOLoaderThreadId and drop results that belong to older text.
+        /// generation with _currentLookUpGeneration and drop results that belong to older text.
         /// </summary>
         private void textBox1_TextChanged_1(object sender, EventArgs e)
         {
@@ -1080,7 +1080,7 @@ namespace TalviLor
             {
                 // The counter also goes up on unsupported input, so a reply still on its way for
                 // earlier text is dropped.
-                _currentVOLoaderThreadId++;
+                _currentLookUpGeneration++;
 
                 errorTextLabel.Text = TalviLor.Properties.Resources.ErrorServiceNotSupported;
 
@@ -1095,7 +1095,7 @@ namespace TalviLor
 
             errorTextLabel.Visible = false;
 
-            var threadId = ++_currentVOLoaderThreadId;
+            var generation = ++_currentLookUpGeneration;
 
             _videoObject = null;
 
@@ -1110,7 +1110,7 @@ namespace TalviLor
             {
                 BeginInvoke(new Action(() =>
                 {
-                    if ((threadId != _currentVOLoaderThreadId) || (vo == null)) return;
+                    if ((generation != _currentLookUpGeneration) || (vo == null)) return;
 
                     _videoObject = vo;
 
@@ -1122,7 +1122,7 @@ namespace TalviLor
 
                     if (!System.IO.File.Exists(thumbnailFile))
                     {
-                        LoadThumbnail(thumbnailFile, thumbnailUrl, threadId);
+                        LoadThumbnail(thumbnailFile, thumbnailUrl, generation);
                     }
                     else
                     {
@@ -1230,7 +1230,7 @@ namespace TalviLor
                                 // Sizes are written only if the same request generation is still
                                 // current. Matching is by hash code, since the list may hold other
                                 // instances.
-                                if (threadId != _currentVOLoaderThreadId) return;
+                                if (generation != _currentLookUpGeneration) return;
 
                                 foreach (var li in _videoObject.Links)
                                 {
@@ -1259,7 +1259,7 @@ namespace TalviLor
             {
                 BeginInvoke(new Action(() =>
                 {
-                    if (threadId != _currentVOLoaderThreadId) return;
+                    if (generation != _currentLookUpGeneration) return;
 
                     // An empty server message is replaced by the generic server error text.
                     errorTextLabel.Text = errorMsg.Equals("") ? TalviLor.Properties.Resources.ErrorServerFailure : errorMsg;
@@ -1286,7 +1286,7 @@ namespace TalviLor
         /// Downloads the image to a cache file, then shows it and hands it to every download item
         /// with the same URL. The same Image instance is shared by the picture box and those items.
         /// </summary>
-        private void LoadThumbnail(String thumbFileFullPath, String thumbUrl, int threadId)
+        private void LoadThumbnail(String thumbFileFullPath, String thumbUrl, int generation)
         {
             Async.Run(delegate()
             {
@@ -1302,7 +1302,7 @@ namespace TalviLor
                         {
                             // Negative generations are never stale; otherwise only the current
                             // generation may set the preview.
-                            if((threadId != _currentVOLoaderThreadId) && (threadId >= 0)) return;
+                            if((generation != _currentLookUpGeneration) && (generation >= 0)) return;
 
                             try
                             {
