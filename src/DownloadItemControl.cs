@@ -206,7 +206,7 @@ namespace TalviLor
 			{
 				return string.Format("{0:0}", (min));
 			}
-			return string.Format("{0:0}", (double)(timeLeftSec));
+			return string.Format("{0:0}", timeLeftSec);
 		}
 
 		/// <summary>

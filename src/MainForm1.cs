@@ -186,7 +186,7 @@ namespace TalviLor
 
             Int32 itemHeight = (downloadsListControl1.ItemHeight + downloadsListControl1.ItemMarginTop + downloadsListControl1.ItemMarginBottom);
 
-            Int32[] heights = Enumerable.Range(0, 5).Select(idx => 0 + itemHeight * idx).ToArray();
+            Int32[] heights = Enumerable.Range(0, 5).Select(idx => itemHeight * idx).ToArray();
 
             Int32 downloadsCount = downloadsListControl1.Count;
 
@@ -1510,7 +1510,7 @@ namespace TalviLor
 
         private void AsyncDoInMainThread(Action action)
         {
-            var asyncResult = BeginInvoke(action);
+            BeginInvoke(action);
         }
 
         /// <summary>
